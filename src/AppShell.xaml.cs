@@ -1,5 +1,6 @@
 using CalviTra.Mobile.Helpers;
 using CalviTra.Mobile.Services;
+using CalviTra.Mobile.Views;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Controls;
 
@@ -12,6 +13,9 @@ public partial class AppShell : Shell
     public AppShell()
     {
         InitializeComponent();
+
+        // DashboardPage pushes the movements list with its period through this route.
+        Routing.RegisterRoute(nameof(MovimientosPage), typeof(MovimientosPage));
     }
 
     private async void CerrarSesion_Clicked(

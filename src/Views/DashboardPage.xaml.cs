@@ -11,6 +11,8 @@ public partial class DashboardPage : ContentPage
     public DashboardPage()
     {
         InitializeComponent();
+
+        cvUltimosMovimientos.ItemTemplate = CrearPlantillaMovimiento();
     }
 
     protected override async void OnAppearing()
@@ -960,6 +962,18 @@ public partial class DashboardPage : ContentPage
             refreshDashboard.IsRefreshing =
                 false;
         }
+    }
+
+    private async void BtnReintentarConexion_Clicked(
+        object? sender,
+        EventArgs e)
+    {
+        // Every cached credential, user and probe is dropped, so the reload and the panel ask
+        // again from scratch.
+        InvalidarCachesDashboard();
+        ClienteApi.InvalidarCachesInterconexionTemporales();
+        await CargarDashboardAsync();
+        await ActualizarEstadoConexionPantallaAsync();
     }
 
     private async void BtnVerMovimientos_Clicked(

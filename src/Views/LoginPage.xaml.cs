@@ -7,6 +7,12 @@ namespace CalviTra.Mobile.Views;
 
 public partial class LoginPage : ContentPage
 {
+    /// <summary>
+    /// The remembered login has its own Preferences container, so clearing the cache at sign-out
+    /// leaves it.
+    /// </summary>
+    private const string ContenedorUsuarioRecordado = "calvitra.usuario-recordado";
+
     private readonly ApiLoginService _loginService;
 
     private bool _empresasCargadas;
@@ -60,6 +66,8 @@ public partial class LoginPage : ContentPage
 
                 pckEmpresa.SelectedIndex = indiceEmpresa >= 0 ? indiceEmpresa : 0;
             }
+
+            AplicarUsuarioRecordado(empresas);
 
             // Set only after a successful load, so a failed load is retried the next time the page
             // appears.
@@ -184,6 +192,8 @@ public partial class LoginPage : ContentPage
             // that view loads.
             await SesionActual.GuardarAsync(resultado.Usuario);
 
+            GuardarUsuarioRecordado(usuario, empresaSeleccionada.Id);
+
             MostrarMensaje(string.Empty, false);
 
             App.MostrarAplicacionPrincipal();
@@ -210,6 +220,46 @@ public partial class LoginPage : ContentPage
 
             CambiarEstadoCarga(false, string.Empty);
         }
+    }
+
+    /// <summary>
+    /// A remembered login fills the user, selects its company when it is listed and checks the box.
+    /// </summary>
+    private void AplicarUsuarioRecordado(IReadOnlyList<ApiEmpresaDto> empresas)
+    {
+        var usuario = Preferences.Default.Get("Usuario", string.Empty, ContenedorUsuarioRecordado);
+
+        if (string.IsNullOrWhiteSpace(usuario))
+        {
+            return;
+        }
+
+        var empresaId = Preferences.Default.Get("EmpresaId", 0, ContenedorUsuarioRecordado);
+        var indiceEmpresa = empresas.ToList().FindIndex(empresa => empresa.Id == empresaId);
+
+        if (indiceEmpresa >= 0)
+        {
+            pckEmpresa.SelectedIndex = indiceEmpresa;
+        }
+
+        txtUsuario.Text = usuario;
+        chkRecordar.IsChecked = true;
+    }
+
+    /// <summary>
+    /// Checked at a successful sign-in, the user and company are kept; unchecked, they are
+    /// forgotten.
+    /// </summary>
+    private void GuardarUsuarioRecordado(string usuario, int empresaId)
+    {
+        if (!chkRecordar.IsChecked)
+        {
+            Preferences.Default.Clear(ContenedorUsuarioRecordado);
+            return;
+        }
+
+        Preferences.Default.Set("Usuario", usuario, ContenedorUsuarioRecordado);
+        Preferences.Default.Set("EmpresaId", empresaId, ContenedorUsuarioRecordado);
     }
 
     /// <summary>

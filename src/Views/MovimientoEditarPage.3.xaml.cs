@@ -7,6 +7,49 @@ namespace CalviTra.Mobile.Views;
 
 public partial class MovimientoEditarPage : ContentPage
 {
+    // The controls InitializeComponent builds, as a XAML page would name them.
+    private Label lblEncabezado = null!;
+    private Button btnGuardarSuperior = null!;
+    private Label lblAvisoPermisos = null!;
+    private Border pnlAvisoPermisos = null!;
+    private Entry txtId = null!;
+    private Entry txtFolio = null!;
+    private Entry txtSucursal = null!;
+    private Entry txtFechaMovimiento = null!;
+    private DatePicker dpFechaEjecucion = null!;
+    private Entry txtFechaRegistro = null!;
+    private Entry txtUsuarioRegistro = null!;
+    private Entry txtUsuarioActualizacion = null!;
+    private Entry txtBanderaActualizacion = null!;
+    private Picker pckCuentaBanco = null!;
+    private Entry txtBanco = null!;
+    private Entry txtCuenta = null!;
+    private Entry txtClabe = null!;
+    private Picker pckTipoMovimiento = null!;
+    private Picker pckCodigo = null!;
+    private Picker pckClasificador = null!;
+    private Entry txtReferencia = null!;
+    private Entry txtReferenciaBanco = null!;
+    private Editor txtConcepto = null!;
+    private Editor txtMovimiento = null!;
+    private Entry txtDeposito = null!;
+    private Entry txtCheques = null!;
+    private Entry txtTransito = null!;
+    private Entry txtCaja = null!;
+    private Entry txtConcilia = null!;
+    private Entry txtSaldoCuenta = null!;
+    private Entry txtSaldoSistema = null!;
+    private Entry txtSaldoBancaLinea = null!;
+    private Entry txtDiferencia = null!;
+    private Grid pnlSaldosSensibles = null!;
+    private CheckBox chkAplicado = null!;
+    private CheckBox chkNoIdentificado = null!;
+    private CheckBox chkPdfProveedor = null!;
+    private CheckBox chkPdfFactura = null!;
+    private Entry txtReciboElectronico = null!;
+    private Entry txtAsientoContable = null!;
+    private Button btnGuardar = null!;
+
     /// <summary>
     /// Builds the page in code; fields like txtDeposito are assigned here, so call before use.
     /// </summary>

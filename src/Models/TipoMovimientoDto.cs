@@ -1,0 +1,8 @@
+namespace CalviTra.Mobile.Models;
+
+public sealed class TipoMovimientoDto
+{
+    public int Id { get; set; }
+
+    public string Texto { get; set; } = string.Empty;
+}
