@@ -4,7 +4,6 @@ namespace CalviTra.Mobile.Models;
 
 /// <summary>
 /// One bank movement. Deposits keep their amount in Deposito; charges and cheques in Cheques.
-/// FechaEjecucion is null while it was never set.
 /// </summary>
 public sealed class MovimientoDto
 {
@@ -22,7 +21,7 @@ public sealed class MovimientoDto
 
     public DateTime FechaMovimiento { get; set; }
 
-    public DateTime? FechaEjecucion { get; set; }
+    public DateTime FechaEjecucion { get; set; }
 
     public int MovimientoId { get; set; }
 

@@ -98,7 +98,7 @@ public partial class MovimientoEditarPage : ContentPage
         _movimiento.CuentaBanco = cuentaBanco.Cuenta;
         _movimiento.Clabe = cuentaBanco.Clabe;
         _movimiento.Sucursal = cuentaBanco.Sucursal;
-        _movimiento.FechaEjecucion = dpFechaEjecucion.Date;
+        _movimiento.FechaEjecucion = dpFechaEjecucion.Date ?? _movimiento.FechaEjecucion;
         _movimiento.MovimientoId = tipoMovimiento.Id;
         _movimiento.TipoMovimiento = tipoMovimiento.Texto;
         _movimiento.CodigoId = codigo.Id;

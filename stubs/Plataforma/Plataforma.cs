@@ -137,13 +137,8 @@ public static class Equipo
     /// The window's handler: it carries the app's services to the pages, and the window is its own
     /// platform view.
     /// </summary>
-    private sealed class ManejadorVentana : ElementHandler<IWindow, object>
+    private sealed class ManejadorVentana() : ElementHandler<IWindow, object>(new PropertyMapper<IWindow>())
     {
-        public ManejadorVentana()
-            : base(new PropertyMapper<IWindow>())
-        {
-        }
-
         protected override object CreatePlatformElement() => VirtualView;
     }
 }
