@@ -17,9 +17,10 @@ public sealed class ClienteApi
     private const string FuenteRespaldoLan = "ECC.API por LAN";
     private const string FuenteDatosPrueba = "Datos de prueba";
 
-    // The probe of ECC.API gives null when it answered, else why it did not; it is kept until
-    // InvalidarCachesInterconexionTemporales or a new session token.
+    // The probe of ECC.API gives null when it answered, else why it did not. A status read after it
+    // ended starts the next one and, while that runs, reports the ended one (_sondeoTerminado).
     private static Task<string?>? _sondeo;
+    private static Task<string?>? _sondeoTerminado;
     private static string? _claveSondeada;
 
     private static bool _operandoSinConexion;
@@ -43,8 +44,10 @@ public sealed class ClienteApi
          await SecureStorage.Default.GetAsync(SesionActual.LlaveClave));
 
     /// <summary>
-    /// With a network, the first read starts a probe of ECC.API with the session's credentials and
-    /// reports ProbandoConexionLocal until it ends.
+    /// With a network, each read after the last probe ended starts a new probe of ECC.API with the
+    /// session's credentials. The session's first probe, and the first after
+    /// InvalidarCachesInterconexionTemporales, reports ProbandoConexionLocal until it ends; later
+    /// ones report the previous answer meanwhile.
     /// </summary>
     public static Task<EstadoOperativo> ObtenerEstadoOperativoAsync()
     {
@@ -74,10 +77,16 @@ public sealed class ClienteApi
         if (_sondeo is null || _claveSondeada != clave)
         {
             _claveSondeada = clave;
+            _sondeoTerminado = null;
+            _sondeo = SondearAsync(UsuarioSesion.CodigoUsuario, clave);
+        }
+        else if (_sondeo.IsCompleted)
+        {
+            _sondeoTerminado = _sondeo;
             _sondeo = SondearAsync(UsuarioSesion.CodigoUsuario, clave);
         }
 
-        var sondeo = _sondeo;
+        var sondeo = _sondeo.IsCompleted ? _sondeo : _sondeoTerminado ?? _sondeo;
         var apiClient = ObtenerApiClient();
 
         return Task.FromResult(new EstadoOperativo

@@ -45,6 +45,24 @@ public class ConexionTests
     });
 
     [Fact]
+    public Task ElSondeoSeRepiteSoloYSigueLaCaidaYVueltaDelServidor() => EjecutarAsync(async ventana =>
+    {
+        var pagina = await IniciarSesionAsync(ventana);
+        await EsperarEstado(pagina, "Conectado");
+
+        var direccion = ApiClient.DireccionServidor;
+        ApiClient.DireccionServidor = DireccionSinServidor();
+
+        await EsperarEstado(pagina, "Usuario no autenticado");
+        Assert.Contains("Connection refused", Detalle(pagina));
+
+        ApiClient.DireccionServidor = direccion;
+
+        await EsperarEstado(pagina, "Conectado");
+        Assert.Equal("ECC.API disponible.", Detalle(pagina));
+    });
+
+    [Fact]
     public Task ConLaDireccionCaidaElRespaldoLanDaLosDatos() => EjecutarAsync(async ventana =>
     {
         var pagina = await IniciarSesionAsync(ventana);
