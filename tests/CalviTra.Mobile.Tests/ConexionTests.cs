@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using CalviTra.Mobile.BackgroundSync;
 using CalviTra.Mobile.Data;
 using CalviTra.Mobile.Helpers;
@@ -30,11 +32,17 @@ public class ConexionTests
     {
         var pagina = await IniciarSesionAsync(ventana);
 
-        Assert.Equal("Conectando", Estado(pagina));
-        Assert.Equal("Probando conexión con el servidor.", Detalle(pagina));
-
         await EsperarEstado(pagina, "Conectado");
         Assert.Equal("ECC.API disponible.", Detalle(pagina));
+
+        // A server that takes the connection and never answers keeps the new probe running.
+        using var mudo = new TcpListener(IPAddress.Loopback, 0);
+        mudo.Start();
+        ApiClient.DireccionServidor = $"http://127.0.0.1:{((IPEndPoint)mudo.LocalEndpoint).Port}/";
+        Campo<Button>(pagina, "btnReintentarConexion").SendClicked();
+
+        await EsperarEstado(pagina, "Conectando");
+        Assert.Equal("Probando conexión con el servidor.", Detalle(pagina));
 
         Equipo.Conectividad.Establecer(NetworkAccess.None);
         Campo<Button>(pagina, "btnReintentarConexion").SendClicked();
