@@ -75,9 +75,13 @@ public partial class MovimientoEditarPage : ContentPage
             return;
         }
 
-        // Exactly one of deposit or charge must be positive. Negative values count as "not
-        // positive": deposito = -5 with cheques = 0 fails the next check, while deposito = 100
-        // with cheques = -5 passes both.
+        // Neither deposit nor charge may be negative, and exactly one of them must be positive.
+        if (deposito < 0 || cheques < 0)
+        {
+            await MostrarValidacionAsync("El depósito y los cheques/cargo no pueden ser negativos.");
+            return;
+        }
+
         if (deposito > 0 && cheques > 0)
         {
             await MostrarValidacionAsync("Un movimiento no puede tener depósito y cheques/cargo al mismo tiempo.");

@@ -214,6 +214,7 @@ public class MovimientosTests
         var deposito = Campo<Entry>(pagina, "txtDeposito");
         var cheques = Campo<Entry>(pagina, "txtCheques");
         await Validar("El depósito no tiene un importe válido.", () => deposito.Text = "doce", () => deposito.Text = "0.00");
+        await Validar("El depósito y los cheques/cargo no pueden ser negativos.", () => deposito.Text = "-5", () => deposito.Text = "0.00");
         await Validar("Un movimiento no puede tener depósito y cheques/cargo al mismo tiempo.", () => deposito.Text = "10", () => deposito.Text = "0.00");
         await Validar("Captura un depósito o un cheque/cargo.", () => cheques.Text = "", () => cheques.Text = "12500.00");
     });
