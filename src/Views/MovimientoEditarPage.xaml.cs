@@ -5,11 +5,9 @@ using CalviTra.Mobile.Models;
 using CalviTra.Mobile.Services;
 using Microsoft.Extensions.DependencyInjection;
 
-using MauiPage = Microsoft.Maui.Controls.ContentPage;
-
 namespace CalviTra.Mobile.Views;
 
-public partial class MovimientoEditarPage : MauiPage
+public partial class MovimientoEditarPage : ContentPage
 {
     private readonly ApiCatalogosService _catalogosService;
     private readonly ApiMovimientosService _movimientosService;
@@ -39,7 +37,7 @@ public partial class MovimientoEditarPage : MauiPage
 
         _movimientoId = movimientoId;
 
-        var services = Microsoft.Maui.IPlatformApplication.Current?.Services;
+        var services = IPlatformApplication.Current?.Services;
 
         if (services is null)
             throw new InvalidOperationException(
