@@ -1,5 +1,4 @@
 using CalviTra.Mobile.Models;
-using CalviTra.Mobile.Services;
 
 namespace CalviTra.Mobile.Services;
 
@@ -10,9 +9,8 @@ public sealed class FakeDashboardService
 {
     public Task<DashboardResumenDto> ObtenerDashboardAsync()
     {
-        // The per-account totals do not add up to the monthly figures: deposits sum to
-        // 1,245,350.75 but charges to 985,220.40 only by coincidence of the values chosen, and the
-        // movement count of 245 is not derived from the four listed movements.
+        // The per-account totals add up to the monthly deposits and charges, but the movement
+        // count of 245 is not derived from the four listed movements.
         var dashboard = new DashboardResumenDto
         {
             MovimientosMes = 245,
